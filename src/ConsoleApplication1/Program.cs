@@ -224,6 +224,8 @@ namespace LameBench
                 byte[] buffer = new byte[4096];
 
                 rng.NextBytes(buffer);
+                if (copyTarget.Count == 16384)
+                    copyTarget.Clear(); // keep the last 16384 buffers (64 MB), not every one filled
                 copyTarget.Add(buffer);
 
                 benchmarkCount++;

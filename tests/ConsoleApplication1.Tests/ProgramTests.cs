@@ -63,14 +63,15 @@ namespace LameBench.Tests
         }
 
         [Fact]
-        public void CombinedBenchmarkKeepsEveryBuffer()
+        public void CombinedBenchmarkKeepsTheLast16384Buffers()
         {
-            var copyTarget = new ArrayList();
+            // as after 16384 iterations: the next one starts the buffers over
+            var copyTarget = new ArrayList(Enumerable.Range(0, 16384).Select(i => new byte[4096]).ToArray());
             ulong benchmarkCount = 0;
             var output = Capture(() => benchmarkCount = RunBenchmark("Single_Core_CPU_and_RAM_Combined_Benchmark", new Stopwatch(), copyTarget));
 
             Assert.True(benchmarkCount > 0);
-            Assert.Equal((int)benchmarkCount, copyTarget.Count);
+            Assert.Equal((int)((benchmarkCount - 1) % 16384) + 1, copyTarget.Count);
             Assert.All(copyTarget.Cast<byte[]>(), buffer => Assert.Equal(4096, buffer.Length));
             Assert.Contains($"Benchmark Complete. {benchmarkCount} iterations performed.", output);
         }
