@@ -205,7 +205,7 @@ namespace LameBench
             long milliseconds = sw1.ElapsedMilliseconds;
             Console.WriteLine($"Benchmark Complete. {benchmarkCount} iterations performed.");
             Console.WriteLine($"Time taken: {milliseconds - startMilliseconds} milliseconds.");
-            Console.WriteLine($"60 sec score: {((double)benchmarkCount) / (double)(milliseconds - startMilliseconds) * MINUTE}");
+            Console.WriteLine($"60 sec score: {(double)benchmarkCount / (milliseconds - startMilliseconds) * MINUTE}");
             return milliseconds;
             #endregion
         }
@@ -259,7 +259,7 @@ namespace LameBench
             }
             Console.WriteLine();
             long milliseconds = sw1.ElapsedMilliseconds;
-            var gigaBytePerSec = ((double)benchmarkCount) / (double)(milliseconds - startMilliseconds) * bufferCopyTarget.Length / 1024 / 1024;
+            var gigaBytePerSec = (double)benchmarkCount / (milliseconds - startMilliseconds) * bufferCopyTarget.Length / 1024 / 1024;
             Console.WriteLine($"Your RAM performs at approximately: {gigaBytePerSec} GB/sec.");
             return benchmarkCount;
         }
@@ -316,7 +316,7 @@ namespace LameBench
             long milliseconds = sw1.ElapsedMilliseconds;
             Console.WriteLine($"Benchmark Complete. {actionCoreCPUbenchmarkObj.GetBenchmarkCount()} iterations performed.");
             Console.WriteLine($"Time taken: {milliseconds - startMilliseconds} milliseconds.");
-            Console.WriteLine($"60 sec score: {((double)actionCoreCPUbenchmarkObj.GetBenchmarkCount()) / (double)(milliseconds - startMilliseconds) * MINUTE}");
+            Console.WriteLine($"60 sec score: {(double)actionCoreCPUbenchmarkObj.GetBenchmarkCount() / (milliseconds - startMilliseconds) * MINUTE}");
             Console.WriteLine();
         }
     }
