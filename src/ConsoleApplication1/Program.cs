@@ -194,8 +194,7 @@ namespace LameBench
             #region Start Benchmark Timer
             Console.WriteLine("Starting Stopwatch...");
             sw1.Start();
-            long milliseconds = sw1.ElapsedMilliseconds;
-            return milliseconds;
+            return sw1.ElapsedMilliseconds;
             #endregion
         }
 
@@ -301,7 +300,6 @@ namespace LameBench
         {
             var MINUTE = actionCoreCPUbenchmarkObj.GetMINUTE();
             var sw1 = actionCoreCPUbenchmarkObj.GetStopwatch();
-            var rng = actionCoreCPUbenchmarkObj.GetRandom();
             var startMilliseconds = actionCoreCPUbenchmarkObj.GetStartMilliseconds();
             byte[] buffer = new byte[4096];
             Parallel.For(0, 1359809,
